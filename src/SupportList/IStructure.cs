@@ -1,0 +1,8 @@
+namespace Gendarme.Flash.Framework.SupportList
+{
+    public interface IStructure
+    {
+        ListedStructure WhiteList();
+        ListedStructure BlackList();
+    }
+}
