@@ -97,7 +97,7 @@ namespace Gendarme.Rules.UnityFlash.Tests
             var banned = GendarmeConsole.Compile(_folder, "banned", "namespace Api { public class Gadget {} }");
             var user = GendarmeConsole.Compile(_folder, "user", "namespace Game { public class User "
                 + "{ public void Use(Api.Widget w, Api.Widget.Part p, Api.Gadget g) { w.Spin(); w.Stop(); } } }", api);
-            var objects = GendarmeConsole.Write(_folder, "objects.txt", "System.Object\nSystem.Object::.ctor\n");
+            var objects = GendarmeConsole.Write(_folder, "objects.txt", ObjectList);
             var primitives = GendarmeConsole.Write(_folder, "void.txt", "# primitives\n\n  System.Void  \n");
             var spin = GendarmeConsole.Write(_folder, "spin.txt", "Api.Widget::Spin\n");
 
