@@ -197,13 +197,12 @@ namespace Gendarme.Rules.UnityFlash
         
         bool CanSkipValidationFor(ICustomAttributeProvider type)
         {
-            return HasNotConvertedAttribute(type) || HasNotFlashValidatedAttribyte(type);
+            return HasNotConvertedAttribute(type) || HasNotFlashValidatedAttribute(type);
         }
 
-        bool HasNotFlashValidatedAttribyte(ICustomAttributeProvider typeDefinition)
+        bool HasNotFlashValidatedAttribute(ICustomAttributeProvider typeDefinition)
         {
-            var hasAttribute = typeDefinition.HasAttribute("UnityEngine", "NotFlashValidatedAttribute");
-            return hasAttribute;
+            return typeDefinition.HasAttribute("UnityEngine", "NotFlashValidatedAttribute");
         }
 
         static bool HasNotConvertedAttribute(ICustomAttributeProvider typeDefinition)
