@@ -142,7 +142,7 @@ namespace Gendarme.Rules.UnityFlash
         /// A skipped type returns Success rather than DoesNotApply, so skipped code still counts as
         /// passing.
         /// </summary>
-        Gendarme.Framework.RuleResult ITypeRule.CheckType(TypeDefinition type)
+        RuleResult ITypeRule.CheckType(TypeDefinition type)
         {
             RuleResult valid = RuleResult.Success;
             if (ShouldSkipValidation(type))
@@ -215,7 +215,7 @@ namespace Gendarme.Rules.UnityFlash
             return typeDefinition.AllSuperTypes().Where(IsNotSupported).FirstOrDefault();
         }
 
-        Gendarme.Framework.RuleResult IMethodRule.CheckMethod(MethodDefinition method)
+        RuleResult IMethodRule.CheckMethod(MethodDefinition method)
         {
             // Both the method's own declaring chain and its type's chain are checked, so an
             // attribute on the method or on any enclosing type exempts it.
