@@ -274,10 +274,9 @@ namespace Gendarme.Rules.UnityFlash
 
         bool IsInstanciationOfUnsupportedType(Instruction instruction, MethodDefinition methodDefinition)
         {
-            var opCode = instruction.OpCode;
             // Only Newobj counts as instantiation. Value types created through initobj or plain
             // locals are not caught here.
-            if (!opCode.Equals(OpCodes.Newobj))
+            if (!instruction.OpCode.Equals(OpCodes.Newobj))
                 return false;
 
             var methodReference = instruction.Operand as MethodReference;
@@ -292,9 +291,7 @@ namespace Gendarme.Rules.UnityFlash
 
         bool IsInvocationOfUnsupportedMethod(Instruction instruction, MethodDefinition methodDefinition)
         {
-            var opCode = instruction.OpCode;
-            var isMethodCall = opCode.FlowControl == FlowControl.Call;
-            if(!isMethodCall)
+            if (instruction.OpCode.FlowControl != FlowControl.Call)
                 return false;
 
             var methodReference = instruction.Operand as MethodReference;
