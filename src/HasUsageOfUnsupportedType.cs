@@ -315,11 +315,11 @@ namespace Gendarme.Rules.UnityFlash
             Runner.Report(methodDefinition, instruction, Severity.Critical, Confidence.Total, err);
         }
 
-        void ReportUnsupportedTypeUsage(IMetadataTokenProvider iMetadataTokenProvider, MemberReference memberReference, string reason)
+        void ReportUnsupportedTypeUsage(IMetadataTokenProvider target, MemberReference memberReference, string reason)
         {
             string err = string.Format(reason + " unsupported type {0}", memberReference.FullName);
 
-            Runner.Report(iMetadataTokenProvider, Severity.Critical, Confidence.Total, err);
+            Runner.Report(target, Severity.Critical, Confidence.Total, err);
         }
 
         bool IsNotSupported(TypeReference typeReference)
