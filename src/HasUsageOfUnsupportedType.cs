@@ -183,11 +183,11 @@ namespace Gendarme.Rules.UnityFlash
             return valid;
         }
 
-        bool ShouldSkipValidation(IMemberDefinition type)
+        bool ShouldSkipValidation(IMemberDefinition member)
         {
             // Walks outward through the declaring types, so a skip attribute on any enclosing type
             // also exempts everything nested inside it.
-            for (var t = type; t != null; t = t.DeclaringType)
+            for (var t = member; t != null; t = t.DeclaringType)
             {
                 if (CanSkipValidationFor(t))
                     return true;
@@ -195,19 +195,19 @@ namespace Gendarme.Rules.UnityFlash
             return false;
         }
         
-        bool CanSkipValidationFor(ICustomAttributeProvider type)
+        bool CanSkipValidationFor(ICustomAttributeProvider member)
         {
-            return HasNotConvertedAttribute(type) || HasNotFlashValidatedAttribute(type);
+            return HasNotConvertedAttribute(member) || HasNotFlashValidatedAttribute(member);
         }
 
-        bool HasNotFlashValidatedAttribute(ICustomAttributeProvider typeDefinition)
+        bool HasNotFlashValidatedAttribute(ICustomAttributeProvider member)
         {
-            return typeDefinition.HasAttribute("UnityEngine", "NotFlashValidatedAttribute");
+            return member.HasAttribute("UnityEngine", "NotFlashValidatedAttribute");
         }
 
-        static bool HasNotConvertedAttribute(ICustomAttributeProvider typeDefinition)
+        static bool HasNotConvertedAttribute(ICustomAttributeProvider member)
         {
-            return typeDefinition.HasAttribute("UnityEngine", "NotConvertedAttribute");
+            return member.HasAttribute("UnityEngine", "NotConvertedAttribute");
         }
 
         TypeDefinition GetUnsupportedBaseType(TypeDefinition typeDefinition)
